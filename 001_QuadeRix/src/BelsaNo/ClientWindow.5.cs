@@ -318,10 +318,10 @@ namespace BelsaNo {
             Color top, bottom, edge;
             FaceColors(sunk, Enabled && hover, out top, out bottom, out edge);
             // The corner radius is 6 px at 96 DPI, for example 9 px at 144 DPI.
-            using (Drawing2D.GraphicsPath path = FieldDrawing.Rounded(raised, 6f * DeviceDpi / 96f))
+            using (Drawing2D.GraphicsPath path = FieldDrawing.Rounded(raised, 6f * e.Graphics.DpiX / 96f))
             using (Drawing2D.LinearGradientBrush brush = new Drawing2D.LinearGradientBrush(raised, top, bottom, Drawing2D.LinearGradientMode.Vertical))
             using (Pen pen = new Pen(edge)) {
-                if (!sunk) using (Drawing2D.GraphicsPath shadow = FieldDrawing.Rounded(new RectangleF(1, 4, Width - 3, Height - 6), 6f * DeviceDpi / 96f))
+                if (!sunk) using (Drawing2D.GraphicsPath shadow = FieldDrawing.Rounded(new RectangleF(1, 4, Width - 3, Height - 6), 6f * e.Graphics.DpiX / 96f))
                     using (SolidBrush brush2 = new SolidBrush(TerminalTheme.Shadow)) e.Graphics.FillPath(brush2, shadow);
                 e.Graphics.FillPath(brush, path);
                 e.Graphics.DrawPath(pen, path);
@@ -329,7 +329,7 @@ namespace BelsaNo {
             Rectangle text = new Rectangle(Padding.Left + 4, Padding.Top + 3, Math.Max(0, Width - Padding.Horizontal - 8), Math.Max(0, Height - Padding.Vertical - 6));
             if (sunk) text.Offset(0, 1);
             if (!string.IsNullOrEmpty(NavigationIcon)) {
-                float dpi = DeviceDpi / 96f, size = 18f * dpi;
+                float dpi = e.Graphics.DpiX / 96f, size = 18f * dpi;
                 NavigationIcons.Draw(e.Graphics, NavigationIcon, new RectangleF(text.Left, text.Top + (text.Height - size) / 2f, size, size), Enabled ? ForeColor : TerminalTheme.Muted);
                 // The icon is 18 px plus a 10 px gap: 28 px of indent at 96 DPI, 35 at 120 DPI.
                 int indent = (int)Math.Ceiling(size + 10f * dpi);
@@ -337,7 +337,7 @@ namespace BelsaNo {
                 text.Width = Math.Max(0, text.Width - indent);
             }
             if (NeedsAttention) {
-                float dpi = DeviceDpi / 96f, x = Width - 12f * dpi, y = 12f * dpi;
+                float dpi = e.Graphics.DpiX / 96f, x = Width - 12f * dpi, y = 12f * dpi;
                 using (SolidBrush brush = new SolidBrush(TerminalTheme.Error)) e.Graphics.FillEllipse(brush, x - 7f * dpi, y - 7f * dpi, 14f * dpi, 14f * dpi);
                 TextRenderer.DrawText(e.Graphics, "!", Font, new Rectangle((int)(x - 7f * dpi), (int)(y - 8f * dpi), (int)(14f * dpi), (int)(16f * dpi)), TerminalTheme.Background, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 // The badge is a 14 px circle centred 12 px from the top right corner. Its 18 px
@@ -366,7 +366,7 @@ namespace BelsaNo {
         protected override void OnPaint(PaintEventArgs e) {
             base.OnPaint(e);
             e.Graphics.SmoothingMode = Drawing2D.SmoothingMode.AntiAlias;
-            float dpi = DeviceDpi / 96f;
+            float dpi = e.Graphics.DpiX / 96f;
             // The power symbol sits 33 px left of centre and the lamp 32 px right of centre, both
             // at DPI scale.
             float centerX = Width / 2f - 33f * dpi, centerY = Height / 2f;

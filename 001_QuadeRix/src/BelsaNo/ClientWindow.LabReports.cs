@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Windows.Forms;
-using BelsaNo.Theme;
-using BelsaNo.Support;
 
 namespace BelsaNo {
     sealed partial class ClientWindow : Form {

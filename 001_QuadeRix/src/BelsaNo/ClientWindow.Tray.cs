@@ -4,8 +4,6 @@ using System.Drawing.Drawing2D;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using BelsaNo.Theme;
-using BelsaNo.Support;
 
 namespace BelsaNo {
     sealed partial class ClientWindow : Form {
@@ -90,8 +88,5 @@ namespace BelsaNo {
             ignoreTraySinglesUntil=DateTime.UtcNow.AddMilliseconds(SystemInformation.DoubleClickTime);
             ToggleConnection();
         }
-
-        [DllImport("user32.dll",SetLastError=true)]
-        static extern bool DestroyIcon(IntPtr icon);
     }
 }

@@ -12,46 +12,6 @@ namespace BelsaNo
 {
     sealed partial class ClientWindow : Form
     {
-        readonly JavaScriptSerializer json = new JavaScriptSerializer();
-        readonly string dataDir;
-        readonly Color accent;
-
-        TextBox endpoint, token, bootstrap, listen, ca, bypassApps, tunDNS;
-        SiteRulesTextBox bypassSites;
-        ComboBox mode, transportMode, transportConnections, tcpRecovery, pacingMode;
-        NumericUpDown downloadBudgetMbps, pacingMbps;
-        CheckBox allowLAN, refreshColdTransports;
-        Label directStats;
-        readonly bool preview;
-        Label badge, detail, upload, download, sessions, duration, diagnostic;
-        Button connect, disconnect, check;
-        FieldSpeedChart speedChart;
-        Button speedDirect, speedTunnel, speedStop;
-        Label speedStatus, speedSummary;
-        ListView speedResults;
-        int speedID;
-        string lastSpeedError;
-        ListView history;
-        TabControl tabs;
-        Process engine;
-        StreamWriter engineInput;
-        int nextID, checkID;
-        bool closing;
-        string snapshotJSON;
-        string lastHistory;
-        readonly object pipeLock = new object();
-        bool accountAdmin, restoreLabTransport;
-        Dictionary<string,object> savedConfig;
-        Label appsSaveHint;
-        Label networkSaveHint;
-        string lastValidTunDNS;
-        Label exclusionsReconnectHint;
-        Button exclusionsReconnect;
-        int disconnectRequest;
-        bool automaticStartupConnection;
-        CheckBox startWithWindows;
-        CheckBox autoConnectOnLaunch;
-
         void BuildExceptions(TabPage page)
         {
 	var content = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 1 };
