@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace BelsaNo.Tests
@@ -11,6 +13,11 @@ namespace BelsaNo.Tests
     internal sealed class ClientSession : IDisposable
     {
         internal static readonly object Gate = new object();
+
+        // Mono reads a child's output on blocking thread-pool threads, and its file dialogs keep
+        // pool threads of their own; with the default minimum (one per core) a later engine's
+        // output would wait for the pool to grow.
+        static ClientSession() { ThreadPool.SetMinThreads(64, 64); }
         private readonly Thread thread;
         internal readonly string Home;
         internal ClientWindow Window;
@@ -25,24 +32,121 @@ namespace BelsaNo.Tests
             thread.IsBackground = true;
             thread.Start();
             DateTime deadline = DateTime.UtcNow.AddSeconds(30);
-            while ((Window = Application.OpenForms.OfType<ClientWindow>().FirstOrDefault()) == null || !Window.IsHandleCreated)
+            while ((Window = FindWindow()) == null || !Window.IsHandleCreated)
             {
                 if (Failure != null || DateTime.UtcNow > deadline) throw new TimeoutException("The client window did not open.", Failure);
                 Thread.Sleep(50);
             }
         }
 
+        /// Mono lists only shown forms in Application.OpenForms; a client started in the tray is
+        /// found among Mono's native windows instead.
+        private static ClientWindow FindWindow()
+        {
+            var shown = Application.OpenForms.OfType<ClientWindow>().FirstOrDefault();
+            if (shown != null) return shown;
+            var windows = (System.Collections.Hashtable)typeof(Form).Assembly.GetType("System.Windows.Forms.Hwnd").GetField("windows", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            lock (windows)
+                return windows.Values.Cast<object>().Select(h => Control.FromHandle((IntPtr)h.GetType().GetProperty("Handle").GetValue(h))).OfType<ClientWindow>().FirstOrDefault();
+        }
+
         internal static ClientSession Start(params string[] args)
         {
-            Monitor.Enter(Gate);
             string home = Path.Combine(Path.GetTempPath(), "belsano-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(home);
-            return new ClientSession(home, args);
+            return Restart(home, args);
+        }
+
+        /// Starts the client again on the data folder of an earlier session.
+        internal static ClientSession Restart(string home, params string[] args)
+        {
+            Monitor.Enter(Gate);
+            try { return new ClientSession(home, args); } catch { Monitor.Exit(Gate); throw; }
+        }
+
+        internal string DataDir { get { return Path.Combine(Home, "BelsaNo"); } }
+
+        /// The admin key of the engine stand-in's user store, from the admin.belsano it writes on first start.
+        internal string AdminToken
+        {
+            get
+            {
+                string file = Path.Combine(DataDir, "admin.belsano");
+                Until(w => File.Exists(file));
+                return (string)new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(file))["token"];
+            }
+        }
+
+        /// A control or value the window keeps in a private field.
+        internal T Field<T>(string name)
+        {
+            return Read(w => (T)typeof(ClientWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(w));
+        }
+
+        internal string Text(string field) { return Read(w => ((System.Windows.Forms.Control)typeof(ClientWindow).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(w)).Text); }
+
+        internal void Until(Func<ClientWindow, bool> condition, int seconds = 30)
+        {
+            DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!Read(condition))
+            {
+                if (DateTime.UtcNow > deadline) throw new TimeoutException("The window never reached the expected state; footer: " + Text("footer") + "; engine: " + Read(w => Field<string>(w, "snapshotJSON")));
+                Thread.Sleep(100);
+            }
+        }
+
+        /// Sets the connection page the way a user fills it in and saves it.
+        internal void Configure(string token, bool tun, int listenPort = 1080)
+        {
+            Do(w =>
+            {
+                Field<TextBox>("token").Text = token;
+                Field<ComboBox>("mode").SelectedIndex = tun ? 1 : 0;
+                Field<TextBox>("listen").Text = "127.0.0.1:" + listenPort;
+                var save = Field<System.Collections.Generic.List<Button>>(w, "saveButtons")[0];
+                if (save.Enabled) Press(save);
+            });
+        }
+
+        internal void Power() { Until(w => Field<Button>(w, "connect").Enabled); Do(w => Press(Field<Button>(w, "connect"))); }
+
+        internal string State { get { return Text("terminalConnectionTitle"); } }
+
+        /// Answers the open or save file dialog that a click opened (Mono's managed dialog) with a path.
+        internal void AnswerFileDialog(Action open, string path)
+        {
+            Window.BeginInvoke(open);
+            Form dialog = null;
+            DateTime deadline = DateTime.UtcNow.AddSeconds(20);
+            while ((dialog = Read(w => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "DialogForm" && f.Visible))) == null)
+            {
+                if (DateTime.UtcNow > deadline) throw new TimeoutException("No file dialog opened.");
+                Thread.Sleep(100);
+            }
+            Do(w =>
+            {
+                ClientStartTests.Descendants(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown && c.GetType() == typeof(ComboBox)).Text = path;
+                ((Button)dialog.AcceptButton).PerformClick();
+            });
+        }
+
+        internal static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         internal T Read<T>(Func<ClientWindow, T> read)
         {
             return (T)Window.Invoke(new Func<T>(() => read(Window)));
+        }
+
+        internal T Field<T>(ClientWindow window, string name)
+        {
+            return (T)typeof(ClientWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(window);
         }
 
         internal void Do(Action<ClientWindow> action)
@@ -52,12 +156,22 @@ namespace BelsaNo.Tests
 
         internal void Click(string accessibleName)
         {
-            Do(w => ClientStartTests.Descendants(w).OfType<Button>().First(b => b.AccessibleName == accessibleName || b.Text == accessibleName).PerformClick());
+            Do(w => Press(ClientStartTests.Descendants(w).OfType<Button>().First(b => b.AccessibleName == accessibleName || b.Text == accessibleName)));
+        }
+
+        /// Clicks a button as a user does: its page is shown first.
+        internal static void Press(Button button)
+        {
+            for (Control parent = button.Parent; parent != null; parent = parent.Parent)
+                if (parent is TabPage page) ((TabControl)page.Parent).SelectedTab = page;
+            button.PerformClick();
         }
 
         public void Dispose()
         {
-            try { Window.Invoke(new Action(Application.Exit)); } catch (InvalidOperationException) { }
+            // The tray menu's exit, which also closes a window hidden in the tray.
+            try { Do(w => Field<ContextMenuStrip>(w, "trayMenu").Items.Cast<ToolStripItem>().First(i => i.Text == "Выйти").PerformClick()); }
+            catch (InvalidOperationException) { }
             thread.Join(30000);
             Monitor.Exit(Gate);
         }
