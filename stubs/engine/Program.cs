@@ -92,7 +92,7 @@ namespace BelsaNo.Engine {
                 case "speed-direct": StartSpeed(id, false, config); break;
                 case "speed-tunnel": StartSpeed(id, true, config); break;
                 case "speed-cancel": lock (gate) speedCancelled = true; Reply(id, "", null); break;
-                default: Reply(id, "Неизвестная команда: " + S(request, "command"), null); break;
+                default: if (!HandleAccount(id, S(request, "command"), config, data)) Reply(id, "Неизвестная команда: " + S(request, "command"), null); break;
             }
         }
 
@@ -123,6 +123,7 @@ namespace BelsaNo.Engine {
                     catch (Exception bind) { error = "Не удалось открыть локальный адрес SOCKS5 " + S(config, "listen") + ": " + bind.Message; }
                 }
                 if (error != null) { Fail(error); Reply(id, error, null); return; }
+                users.Remember(user, S(config, "token"));
                 mode = requestedMode; transport = S(config, "transport"); state = "connected";
                 started = DateTime.UtcNow; startedAt = started.ToString("o");
                 lastUploaded = lastDownloaded = uploadRate = downloadRate = 0;
@@ -307,6 +308,7 @@ namespace BelsaNo.Engine {
             snapshot["opened"] = counters == null ? 0 : counters.Opened;
             snapshot["failed"] = counters == null ? 0 : counters.Failed;
             snapshot["activeTCP"] = relay == null ? 0 : relay.Active;
+            AddLabFields(snapshot);
             return snapshot;
         }
 

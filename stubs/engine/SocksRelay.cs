@@ -10,8 +10,19 @@ using System.Text;
 using System.Threading;
 
 namespace BelsaNo.Engine {
+    /// One relayed TCP flow and how far its bytes got, for the NOx Lab.
+    internal sealed class Flow {
+        internal int Id;
+        internal string Target;
+        internal long ClientWrite, TargetRead, LastSampled;
+        internal DateTime Opened = DateTime.UtcNow, LastClientWrite, LastTargetRead;
+        internal bool Connected;
+        internal DateTime? Closed;
+    }
+
     internal sealed class SocksRelay : IDisposable {
         readonly TcpListener listener;
+        internal readonly List<Flow> Flows = new List<Flow>();
         readonly List<TcpClient> open = new List<TcpClient>();
         long uploaded, downloaded, opened, failed, active;
         internal long Uploaded { get { return Interlocked.Read(ref uploaded); } }
@@ -64,20 +75,22 @@ namespace BelsaNo.Engine {
                 }
                 byte[] port = Read(stream, 2);
                 if (request[1] != 1) { Answer(stream, 7); return; }
+                var flow = new Flow { Target = host + ":" + (port[0] << 8 | port[1]) };
+                lock (Flows) { flow.Id = Flows.Count + 1; Flows.Add(flow); }
                 target = new TcpClient();
-                try { target.Connect(host, port[0] << 8 | port[1]); }
-                catch (SocketException) { Interlocked.Increment(ref failed); Answer(stream, 5); return; }
+                try { target.Connect(host, port[0] << 8 | port[1]); flow.Connected = true; }
+                catch (SocketException) { Interlocked.Increment(ref failed); flow.Closed = DateTime.UtcNow; Answer(stream, 5); return; }
                 lock (open) open.Add(target);
                 Interlocked.Increment(ref opened);
                 Interlocked.Increment(ref active);
                 try {
                     Answer(stream, 0);
                     NetworkStream outbound = target.GetStream();
-                    var back = new Thread(delegate () { Pump(outbound, stream, client.Client, ref downloaded); }) { IsBackground = true };
+                    var back = new Thread(delegate () { Pump(outbound, stream, client.Client, ref downloaded, flow, false); }) { IsBackground = true };
                     back.Start();
-                    Pump(stream, outbound, target.Client, ref uploaded);
+                    Pump(stream, outbound, target.Client, ref uploaded, flow, true);
                     back.Join();
-                } finally { Interlocked.Decrement(ref active); }
+                } finally { Interlocked.Decrement(ref active); flow.Closed = DateTime.UtcNow; }
             } catch (Exception) {
             } finally {
                 client.Close();
@@ -86,13 +99,15 @@ namespace BelsaNo.Engine {
             }
         }
 
-        static void Pump(Stream from, Stream to, Socket toSocket, ref long counter) {
+        static void Pump(Stream from, Stream to, Socket toSocket, ref long counter, Flow flow, bool up) {
             var buffer = new byte[32768];
             try {
                 int read;
                 while ((read = from.Read(buffer, 0, buffer.Length)) > 0) {
                     to.Write(buffer, 0, read);
                     Interlocked.Add(ref counter, read);
+                    if (up) { Interlocked.Add(ref flow.ClientWrite, read); flow.LastClientWrite = DateTime.UtcNow; }
+                    else { Interlocked.Add(ref flow.TargetRead, read); flow.LastTargetRead = DateTime.UtcNow; }
                 }
                 toSocket.Shutdown(SocketShutdown.Send);
             } catch (Exception) { }

@@ -71,6 +71,50 @@ namespace BelsaNo.Engine {
             return null;
         }
 
+        /// An identified key that the store could not show again becomes recoverable.
+        internal void Remember(Dictionary<string, object> user, string token) {
+            if (!Convert.ToBoolean(Key(user)["recoverable"])) MakeRecoverable(Key(user), token);
+        }
+
+        internal Dictionary<string, object> Find(string id) {
+            Dictionary<string, object> user = users.FirstOrDefault(candidate => Engine.S(candidate, "id") == id);
+            if (user == null) throw new InvalidOperationException("Пользователь не найден.");
+            return user;
+        }
+
+        /// What the client is shown of a user: no key hashes or secrets.
+        internal static Dictionary<string, object> Public(Dictionary<string, object> user) {
+            Dictionary<string, object> key = Key(user);
+            return new Dictionary<string, object> { { "id", user["id"] }, { "name", user["name"] }, { "role", user["role"] }, { "disabled", user["disabled"] },
+                { "keys", new object[] { new Dictionary<string, object> { { "revoked", key["revoked"] }, { "recoverable", key["recoverable"] } } } } };
+        }
+
+        internal IEnumerable<Dictionary<string, object>> All { get { return users; } }
+
+        internal void Delete(Dictionary<string, object> user) {
+            if (Engine.S(user, "role") == "admin") throw new InvalidOperationException("Администратора удалить нельзя.");
+            users.Remove(user);
+            Save();
+        }
+
+        internal void SetDisabled(Dictionary<string, object> user, bool disabled) {
+            if (Engine.S(user, "role") == "admin") throw new InvalidOperationException("Администратора отключить нельзя.");
+            user["disabled"] = disabled;
+            Save();
+        }
+
+        internal string Token(Dictionary<string, object> user) {
+            Dictionary<string, object> key = Key(user);
+            if (Convert.ToBoolean(key["revoked"]) || !Convert.ToBoolean(key["recoverable"]))
+                throw new InvalidOperationException("Ключ пользователя нельзя показать повторно: импортируйте его профиль.");
+            return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String((string)key["secret"]), null, DataProtectionScope.CurrentUser));
+        }
+
+        internal void Restore(Dictionary<string, object> user, string token) {
+            if (Engine.S(Key(user), "hash") != Hash(token)) throw new InvalidOperationException("Профиль не относится к этому пользователю.");
+            MakeRecoverable(Key(user), token);
+        }
+
         void Save() {
             string pending = file + ".pending";
             File.WriteAllText(pending, json.Serialize(users), new UTF8Encoding(false));
