@@ -103,7 +103,7 @@ namespace BelsaNo.Engine {
                             open.Add(client);
                             if (server.Request(client, 'h')) latencies.Add(watch.Elapsed.TotalMilliseconds); else refused++;
                         }
-                        open.ForEach(client => client.Close());
+                        open.ForEach(client => { client.Client.Shutdown(SocketShutdown.Both); client.Close(); });
                         server.Settle(248);
                     }
                     held.ForEach(client => client.Close());
@@ -192,7 +192,7 @@ namespace BelsaNo.Engine {
 
             /// Waits until the closed requests have left the server.
             internal void Settle(int expected) {
-                for (int wait = 0; wait < 200 && Volatile.Read(ref open) > expected; wait++) Thread.Sleep(10);
+                for (int wait = 0; wait < 1000 && Volatile.Read(ref open) > expected; wait++) Thread.Sleep(10);
             }
 
             public void Dispose() { listener.Stop(); }

@@ -15,7 +15,9 @@ namespace BelsaNo.Installer {
                 Console.Error.WriteLine("usage: BelsaNoSetup /UPDATE /WAITPID=<pid> [/RECONNECT]");
                 return 2;
             }
-            try { Process.GetProcessById(int.Parse(wait.Substring(9))).WaitForExit(); } catch (ArgumentException) { }
+            // Polled: Mono's WaitForExit does not wait for a process it did not start.
+            try { while (true) { Process.GetProcessById(int.Parse(wait.Substring(9))).Dispose(); System.Threading.Thread.Sleep(200); } }
+            catch (ArgumentException) { }
             string here = AppDomain.CurrentDomain.BaseDirectory;
             string client = new[] { Path.Combine(here, "BelsaNo.exe"), Path.Combine(here, "..", "BelsaNo.exe") }.First(File.Exists);
             Process.Start(new ProcessStartInfo(Path.GetFullPath(client), "--after-update" + (args.Contains("/RECONNECT", StringComparer.OrdinalIgnoreCase) ? " --reconnect" : "")) { UseShellExecute = false });

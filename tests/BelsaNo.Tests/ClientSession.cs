@@ -14,10 +14,6 @@ namespace BelsaNo.Tests
     {
         internal static readonly object Gate = new object();
 
-        // Mono reads a child's output on blocking thread-pool threads, and its file dialogs keep
-        // pool threads of their own; with the default minimum (one per core) a later engine's
-        // output would wait for the pool to grow.
-        static ClientSession() { ThreadPool.SetMinThreads(64, 64); }
         private readonly Thread thread;
         internal readonly string Home;
         internal ClientWindow Window;
@@ -37,6 +33,8 @@ namespace BelsaNo.Tests
                 if (Failure != null || DateTime.UtcNow > deadline) throw new TimeoutException("The client window did not open.", Failure);
                 Thread.Sleep(50);
             }
+            // Ready as a user sees it: the engine has sent its first state.
+            Until(w => Field<string>(w, "snapshotJSON") != "{}");
         }
 
         /// Mono lists only shown forms in Application.OpenForms; a client started in the tray is
@@ -116,6 +114,11 @@ namespace BelsaNo.Tests
         internal void AnswerFileDialog(Action open, string path)
         {
             Window.BeginInvoke(open);
+            AnswerFileDialog(path);
+        }
+
+        internal void AnswerFileDialog(string path)
+        {
             Form dialog = null;
             DateTime deadline = DateTime.UtcNow.AddSeconds(20);
             while ((dialog = Read(w => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "DialogForm" && f.Visible))) == null)
@@ -128,6 +131,24 @@ namespace BelsaNo.Tests
                 ClientStartTests.Descendants(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown && c.GetType() == typeof(ComboBox)).Text = path;
                 ((Button)dialog.AcceptButton).PerformClick();
             });
+        }
+
+        /// Waits for a dialog whose title starts with `title` and acts on it on the UI thread.
+        internal void Dialog(string title, Action<Form> action)
+        {
+            Form dialog = null;
+            DateTime deadline = DateTime.UtcNow.AddSeconds(20);
+            while ((dialog = Read(w => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text.StartsWith(title) && f.Visible))) == null)
+            {
+                if (DateTime.UtcNow > deadline) throw new TimeoutException("No dialog " + title);
+                Thread.Sleep(100);
+            }
+            Do(w => action(dialog));
+        }
+
+        internal static Button DialogButton(Form dialog, string text)
+        {
+            return ClientStartTests.Descendants(dialog).OfType<Button>().First(b => b.Text == text);
         }
 
         internal static int FreePort()
@@ -157,6 +178,12 @@ namespace BelsaNo.Tests
         internal void Click(string accessibleName)
         {
             Do(w => Press(ClientStartTests.Descendants(w).OfType<Button>().First(b => b.AccessibleName == accessibleName || b.Text == accessibleName)));
+        }
+
+        /// Clicks a button that opens a modal dialog, without waiting for the dialog to close.
+        internal void ClickLater(string accessibleName)
+        {
+            Window.BeginInvoke(new Action(() => Press(ClientStartTests.Descendants(Window).OfType<Button>().First(b => b.AccessibleName == accessibleName || b.Text == accessibleName))));
         }
 
         /// Clicks a button as a user does: its page is shown first.

@@ -260,6 +260,9 @@ namespace BelsaNo {
     }
     sealed class TerminalTabs : TabControl {
         public override Rectangle DisplayRectangle { get { return ClientRectangle; } }
+        // Mono raises ControlRemoved for the selected last page before it moves the selection, and
+        // SelectedTab throws until it has; the event waits for that.
+        protected override void OnControlRemoved(ControlEventArgs e) { if (SelectedIndex < TabCount) base.OnControlRemoved(e); else BeginInvoke(new Action(() => base.OnControlRemoved(e))); }
         protected override void WndProc(ref Message m) {
             // This message is answered with 1 and not passed to the native tab control. Together
             // with DisplayRectangle returning the whole client area, pages are laid out without
