@@ -55,6 +55,8 @@ namespace BelsaNo.Tests
             Form dialog = null;
             client.Dialog("Ключ и QR-код · " + name, d => dialog = d);
             client.Until(w => dialog.Controls["qrStatus"].Text == "Профиль готов к сканированию.");
+            client.Do(w => ClientSession.DialogButton(dialog, "Копировать ключ").PerformClick());
+            Assert.Equal(client.Read(w => ClientStartTests.Descendants(dialog).OfType<TextBox>().First().Text), client.Read(w => Clipboard.GetText()));
             client.Window.BeginInvoke(new Action(() => ClientSession.DialogButton(dialog, "Сохранить профиль…").PerformClick()));
             client.AnswerFileDialog(profile);
             client.Until(w => File.Exists(profile));
