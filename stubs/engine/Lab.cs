@@ -64,9 +64,11 @@ namespace BelsaNo.Engine {
                     { "ms", (long)(now - (kind == "open" ? flow.Opened : flow.LastClientWrite)).TotalMilliseconds },
                     { "clientWrite", Bytes(sent) }, { "clientRead", Bytes(received) } });
             }
-            var sample = new Dictionary<string, object> { { "supported", true }, { "clientUTC", now.ToString("o") }, { "waits", waits },
+            var sample = new Dictionary<string, object> { { "supported", true }, { "clientUTC", now.ToString("o") },
                 { "frame", new Dictionary<string, object> { { "sockets", sockets }, { "flowTracing", true }, { "flows", flows } } } };
-            if (waits.Count > 0) sample["wait"] = waits.OrderByDescending(wait => (long)wait["ms"]).First();
+            if (waits.Count == 0) return sample;
+            sample["waits"] = waits;
+            sample["wait"] = waits.OrderByDescending(wait => (long)wait["ms"]).First();
             return sample;
         }
 
