@@ -5,7 +5,6 @@
 // in socks mode, speed tests measured over loopback. There is no TUN device: a TUN session is up but
 // relays nothing.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;

@@ -125,9 +125,7 @@ namespace BelsaNo.Tests
         {
             using (var client = ClientSession.Start())
             {
-                client.Configure(client.AdminToken, tun: true);
-                client.Power();
-                client.Until(w => client.State == "Подключено");
+                client.Connect(tun: true);
                 client.Click("Проверить");
                 client.Until(w => client.Text("updateStatus") == "Установлена 1.4.0 · Доступна 1.4.1");
                 Assert.StartsWith("NOx > 1.4.1", client.Text("releaseNotes"));

@@ -75,13 +75,7 @@ namespace BelsaNo.Tests
             }
         }
 
-        /// A control or value the window keeps in a private field.
-        internal T Field<T>(string name)
-        {
-            return Read(w => (T)typeof(ClientWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(w));
-        }
-
-        internal string Text(string field) { return Read(w => ((System.Windows.Forms.Control)typeof(ClientWindow).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(w)).Text); }
+        internal string Text(string field) { return Read(w => Field<Control>(w, field).Text); }
 
         internal void Until(Func<ClientWindow, bool> condition, int seconds = 30)
         {
@@ -98,12 +92,20 @@ namespace BelsaNo.Tests
         {
             Do(w =>
             {
-                Field<TextBox>("token").Text = token;
-                Field<ComboBox>("mode").SelectedIndex = tun ? 1 : 0;
-                Field<TextBox>("listen").Text = "127.0.0.1:" + listenPort;
+                Field<TextBox>(w, "token").Text = token;
+                Field<ComboBox>(w, "mode").SelectedIndex = tun ? 1 : 0;
+                Field<TextBox>(w, "listen").Text = "127.0.0.1:" + listenPort;
                 var save = Field<System.Collections.Generic.List<Button>>(w, "saveButtons")[0];
                 if (save.Enabled) Press(save);
             });
+        }
+
+        /// Saves the admin key with the given mode and connects from the power button.
+        internal void Connect(bool tun, int listenPort = 1080)
+        {
+            Configure(AdminToken, tun, listenPort);
+            Power();
+            Until(w => State == "Подключено");
         }
 
         internal void Power() { Until(w => Field<Button>(w, "connect").Enabled); Do(w => Press(Field<Button>(w, "connect"))); }
@@ -165,6 +167,7 @@ namespace BelsaNo.Tests
             return (T)Window.Invoke(new Func<T>(() => read(Window)));
         }
 
+        /// A control or value the window keeps in a private field.
         internal T Field<T>(ClientWindow window, string name)
         {
             return (T)typeof(ClientWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(window);

@@ -60,9 +60,7 @@ namespace BelsaNo.Tests
                     client.AnswerFileDialog(() => client.Click("Импорт профиля…"), bad);
                     client.Until(w => client.Text("footer") == "Некорректный профиль");
                 }
-                client.Configure(token, tun: true);
-                client.Power();
-                client.Until(w => client.State == "Подключено");
+                client.Connect(tun: true);
                 client.Click("Импорт профиля…");
                 Assert.Equal("Сначала отключите туннель, чтобы заменить профиль.", client.Text("footer"));
             }
@@ -75,9 +73,7 @@ namespace BelsaNo.Tests
             using (var site = new EchoSite())
             {
                 int port = ClientSession.FreePort();
-                client.Configure(client.AdminToken, tun: false, listenPort: port);
-                client.Power();
-                client.Until(w => client.State == "Подключено");
+                client.Connect(tun: false, listenPort: port);
                 Assert.Equal(23, site.FetchThroughSocks(port, 23));
                 client.Until(w => client.Text("download") == "23 Б" && client.Text("upload") == "23 Б");
                 client.Until(w => client.Text("terminalSession") != "Сеанс 00:00:00");
@@ -112,9 +108,7 @@ namespace BelsaNo.Tests
             using (var client = ClientSession.Start())
             {
                 home = client.Home;
-                client.Configure(client.AdminToken, tun: true);
-                client.Power();
-                client.Until(w => client.State == "Подключено");
+                client.Connect(tun: true);
                 client.Do(w =>
                 {
                     client.Field<TextBox>(w, "bypassApps").Text = "game.exe";
@@ -150,12 +144,10 @@ namespace BelsaNo.Tests
         {
             using (var client = ClientSession.Start())
             {
-                client.Configure(client.AdminToken, tun: true);
-                client.Power();
-                client.Until(w => client.State == "Подключено");
+                client.Connect(tun: true);
                 client.Power();
                 client.Until(w => client.State == "Готов к подключению");
-                Func<ListView> history = () => client.Field<ListView>("history");
+                Func<ListView> history = () => client.Field<ListView>(client.Window, "history");
                 client.Until(w => history().Items.Count == 2);
                 Assert.StartsWith("Отключено", client.Read(w => history().Items[0].SubItems[2].Text));
                 Assert.StartsWith("Подключено · admin · режим tun", client.Read(w => history().Items[1].SubItems[2].Text));
