@@ -23,6 +23,18 @@ namespace BelsaNo.Tests
             }
         }
 
+        [Fact]
+        public void RemoveAutostartOutsideProgramFilesFailsWithItsMessageAndOpensNoWindow()
+        {
+            var error = new System.IO.StringWriter();
+            var console = Console.Error;
+            Console.SetError(error);
+            try { Assert.Equal(1, Program.Main(new[] { "--remove-autostart" })); }
+            finally { Console.SetError(console); }
+            Assert.Equal("Автозапуск доступен после установки NOx > в Program Files.", error.ToString().Trim());
+            Assert.Empty(Application.OpenForms.OfType<ClientWindow>());
+        }
+
         internal static IEnumerable<Control> Descendants(Control root)
         {
             foreach (Control child in root.Controls)

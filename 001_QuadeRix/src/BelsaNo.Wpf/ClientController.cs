@@ -20,7 +20,7 @@ internal sealed class ClientController
     private const int HttpPort = 10809;
     private const int SocksPort = 10808;
     private static readonly string DataDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BelsaNo");
-    private static readonly string SettingsPath = Path.Combine(DataDirectory, "settings.dat");
+    private static readonly string SettingsPath = Path.Combine(DataDirectory, "subscription.dat");
     private static readonly string[] NonProxyTypes = ["direct", "block", "dns", "selector", "urltest"];
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
     private LocalSettings _settings = new();
