@@ -4,7 +4,6 @@
  * each call does the plain work that is possible here and reports success. */
 #include <stdint.h>
 #include <string.h>
-#include <wchar.h>
 
 /* The GDI icon handles Mono's Bitmap.GetHicon hands out are owned by libgdiplus; there is
  * nothing to free here. */

@@ -180,13 +180,18 @@ namespace BelsaNo.Tests
 
         internal void Click(string accessibleName)
         {
-            Do(w => Press(ClientStartTests.Descendants(w).OfType<Button>().First(b => b.AccessibleName == accessibleName || b.Text == accessibleName)));
+            Do(w => Press(ButtonNamed(accessibleName)));
         }
 
         /// Clicks a button that opens a modal dialog, without waiting for the dialog to close.
         internal void ClickLater(string accessibleName)
         {
-            Window.BeginInvoke(new Action(() => Press(ClientStartTests.Descendants(Window).OfType<Button>().First(b => b.AccessibleName == accessibleName || b.Text == accessibleName))));
+            Window.BeginInvoke(new Action(() => Press(ButtonNamed(accessibleName))));
+        }
+
+        private Button ButtonNamed(string accessibleName)
+        {
+            return ClientStartTests.Descendants(Window).OfType<Button>().First(b => b.AccessibleName == accessibleName || b.Text == accessibleName);
         }
 
         /// Clicks a button as a user does: its page is shown first.
