@@ -351,9 +351,9 @@ public static class SingBoxConfigBuilder
             }
             else if (item.StartsWith("domain:", StringComparison.OrdinalIgnoreCase))
             {
-                // "domain:" and "*." both become dot-prefixed suffixes. For example,
-                // "*.example.com" becomes ".example.com".
-                suffixes.Add(NormalizeSuffix(item[7..]));
+                // "domain:" covers the domain and its subdomains, so it stays without a leading dot;
+                // "*." covers subdomains only, so "*.example.com" becomes ".example.com".
+                suffixes.Add(item[7..].TrimStart('.'));
             }
             else if (item.StartsWith("*.", StringComparison.Ordinal))
             {

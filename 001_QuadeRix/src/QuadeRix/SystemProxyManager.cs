@@ -75,9 +75,12 @@ public sealed class SystemProxyManager
 
     public static bool IsBelsaNoProxyServer(string? value, int httpPort, int socksPort)
     {
+        // Each entry ("host:port" or "scheme=host:port") is compared whole, so a port that only
+        // starts with this app's port digits is not taken for ours.
         return !string.IsNullOrWhiteSpace(value)
-            && (value.Contains($"127.0.0.1:{httpPort}", StringComparison.OrdinalIgnoreCase)
-                || value.Contains($"127.0.0.1:{socksPort}", StringComparison.OrdinalIgnoreCase));
+            && value.Split(';').Select(entry => entry[(entry.IndexOf('=') + 1)..].Trim()).Any(server =>
+                server.Equals($"127.0.0.1:{httpPort}", StringComparison.OrdinalIgnoreCase)
+                || server.Equals($"127.0.0.1:{socksPort}", StringComparison.OrdinalIgnoreCase));
     }
 
     private static string ResolveRecoveryPath()
@@ -173,8 +176,15 @@ public sealed class SystemProxyManager
 
     private void DeleteRecoveryState()
     {
-        File.Delete(_recoveryPath);
-        File.Delete(_recoveryPath + ".tmp");
+        try
+        {
+            File.Delete(_recoveryPath);
+            File.Delete(_recoveryPath + ".tmp");
+        }
+        catch (DirectoryNotFoundException)
+        {
+            // On a first start the data folder does not exist yet, so there is nothing to delete.
+        }
     }
 
     private static void RestoreSnapshot(RegistryKey key, ProxySnapshot snapshot)
