@@ -233,7 +233,7 @@ namespace BelsaNo {
             string state=S(s,"state");bool connected=state=="connected";
             terminalConnectionTitle.Text=connected?"Подключено":state=="connecting"?"Подключение…":state=="stopping"?"Отключение…":state=="degraded"?"Связь нестабильна":state=="error"?"Нет соединения":"Готов к подключению";
             terminalConnectionTitle.ForeColor=connected?accent:state=="error"?TerminalTheme.Error:ink;
-            terminalSession.Text="Сеанс "+TimeSpan.FromSeconds(N(s,"uptimeSeconds")).ToString("hh\\:mm\\:ss");
+            terminalSession.Text="Сеанс "+((long)N(s,"uptimeSeconds")/3600).ToString("00")+TimeSpan.FromSeconds(N(s,"uptimeSeconds")).ToString("\\:mm\\:ss");
             Uri uri;terminalEndpoint.Text=Uri.TryCreate(endpoint.Text,UriKind.Absolute,out uri)?uri.Host:"Сервер не настроен";
             terminalLog.Text="> "+(connected?"туннель установлен [OK]":state=="connecting"?"устанавливаем соединение…":state=="error"||state=="degraded"?"проверка связи с сервером":"ожидание подключения")+"  _";
             badge.ForeColor=connected?accent:(state=="error"||state=="degraded")?TerminalTheme.Error:muted;

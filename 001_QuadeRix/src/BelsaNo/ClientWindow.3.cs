@@ -251,7 +251,9 @@ namespace BelsaNo {
             Button save = new Button { Text = "Сохранить профиль…", Left = 632, Top = 318, Width = 193, Height = 36 };
             // The profile is written as UTF-8 without a BOM, with version 1. The same endpoint and
             // bootstrap values are used as in the QR code.
-            save.Click += delegate { using (var profile = new SaveFileDialog { Filter = "Профиль lorvitor|*.belsano", FileName = "connection.belsano" }) if (profile.ShowDialog(dialog) == DialogResult.OK) File.WriteAllText(profile.FileName, json.Serialize(new { version = 1, endpoint = issuedEndpoint, token = secret, bootstrapIP = issuedBootstrap, user = name }), new UTF8Encoding(false)); };
+            save.Click += delegate { using (var profile = new SaveFileDialog { Filter = "Профиль lorvitor|*.belsano", FileName = "connection.belsano" }) if (profile.ShowDialog(dialog) == DialogResult.OK)
+                try { File.WriteAllText(profile.FileName, json.Serialize(new { version = 1, endpoint = issuedEndpoint, token = secret, bootstrapIP = issuedBootstrap, user = name }), new UTF8Encoding(false)); }
+                catch { status.Text = "Не удалось сохранить профиль."; } };
             Button logout = new Button { Text = "Готово", Left = 632, Top = 370, Width = 193, Height = 36, DialogResult = DialogResult.OK };
             Label warning = new Label { Text = "QR-код содержит ключ доступа. Показывайте его только пользователю.\r\nЭтот QR-код можно снова открыть на вкладке «Пользователи»." +
                 (role == "admin" ? "\r\nЭто ключ администратора: он даёт управление пользователями." : ""),

@@ -284,10 +284,10 @@ void StartSpeed(string command)
 		// Replies are routed by id. The disconnect, connection and job handlers get the first
 		// chance to claim a reply, and any error not claimed by them is shown to the user.
 		int id = (int)N(value, "id"); string error = S(value, "error");
-		// checkID is checked against 0 first, because a reply with id 0 would otherwise match an
-		// idle check.
+		// checkID and speedID are checked against 0 first, because a reply with id 0 would
+		// otherwise match an idle check or speed test.
 		if (checkID != 0 && id == checkID) { checkID = 0; check.Enabled = true; diagnostic.Text = error != "" ? error : "Сервер ответил · ключ доступа принят"; if (error == "" && !accountAdmin) RefreshIdentity(false); }
-		else if (id == speedID) { speedID = 0; if (error != "") { lastSpeedError=error; speedStatus.Text = error; ShowError(error); } }
+		else if (speedID != 0 && id == speedID) { speedID = 0; if (error != "") { lastSpeedError=error; speedStatus.Text = error; ShowError(error); } }
 		else if (error != "") ShowError(error);
 	});
             } catch { SafeUI(delegate { detail.Text = "Не удалось прочитать состояние ядра"; }); }
@@ -305,7 +305,7 @@ void StartSpeed(string command)
 	foreach (Control control in new Control[] { endpoint, token, bootstrap, listen, ca, mode, tcpRecovery })
 		control.Enabled = !active && !probing;
 	UpdatePacingControls();
-	upload.Text = Bytes(N(s,"uploaded")); download.Text = Bytes(N(s,"downloaded")); duration.Text = "Сеанс: " + TimeSpan.FromSeconds(N(s,"uptimeSeconds")).ToString("hh\\:mm\\:ss") + "    ·    Всего потоков: " + N(s,"opened");
+	upload.Text = Bytes(N(s,"uploaded")); download.Text = Bytes(N(s,"downloaded")); duration.Text = "Сеанс: " + ((long)N(s,"uptimeSeconds") / 3600).ToString("00") + TimeSpan.FromSeconds(N(s,"uptimeSeconds")).ToString("\\:mm\\:ss") + "    ·    Всего потоков: " + N(s,"opened");
 	sessions.Text = "Активных потоков: TCP " + N(s,"activeTCP") + " · UDP " + N(s,"activeUDP") + "    ·    Ошибок открытия: " + N(s,"failed");
                 directStats.Text = "Напрямую: ↑ " + Bytes(N(s,"directUploaded")) + " · ↓ " + Bytes(N(s,"directDownloaded")) + " · потоков " + N(s,"directFlows");
 	check.Visible = state=="error" || state=="degraded" || checkID != 0; if (state=="connecting") diagnostic.Visible=false;

@@ -8,7 +8,7 @@ namespace BelsaNo {
       internal const string Source="BelsaNo Desktop";
       internal const string Prefix="BelsaNo-AutoStart-";
       internal static string InstalledPath {get{return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"BelsaNo","BelsaNo.exe");}}
-      internal static string UserSID {get{return System.Security.Principal.WindowsIdentity.GetCurrent().User.Value;}}
+      internal static string UserSID {get{using(System.Security.Principal.WindowsIdentity identity=System.Security.Principal.WindowsIdentity.GetCurrent())return identity.User.Value;}}
       /// <summary>
       /// One task per user, for example "BelsaNo-AutoStart-S-1-5-21-…", so several users on one
       /// machine do not collide.
