@@ -38,7 +38,14 @@ internal sealed class ClientController
     public string? SelectedNode => _settings.SelectedNode;
     public ConnectionMode Mode => _settings.Mode;
     public bool IsConnected => _core is not null;
-    public bool IsElevated => new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
+    public bool IsElevated
+    {
+        get
+        {
+            using var identity = WindowsIdentity.GetCurrent();
+            return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
+        }
+    }
 
     /// <summary>Reads the saved settings and rebuilds the nodes from the saved subscription text; a proxy
     /// this client left on (a crash) is put back first.</summary>
