@@ -74,9 +74,9 @@ public sealed class NetworkSafetyStore
                           File.ReadAllText(ManifestPath),
                           JsonOptions)
                       ?? throw new InvalidDataException("Safety manifest is empty.");
-        // Only schema 1 is accepted. Any other version throws rather than being read with the
-        // wrong meaning.
-        if (session.SchemaVersion != 1)
+        // Only the current schema is accepted. Any other version throws rather than being read
+        // with the wrong meaning.
+        if (session.SchemaVersion != NetworkSafetySession.CurrentSchemaVersion)
             throw new InvalidDataException($"Unsupported safety schema {session.SchemaVersion}.");
         return session;
     }
