@@ -33,7 +33,7 @@ namespace BelsaNo
                 : state == "stopping" ? "Отключение…"
                 : active ? "Отключиться" : "Подключиться";
             connect.AccessibleName = connect.Text + " VPN";
-            var button = (TerminalPowerButton)(object)connect;
+            var button = (TerminalPowerButton)connect;
             // Repaint only when the state actually changes, which avoids redrawing on every status
             // tick.
             if (button.State != state)
