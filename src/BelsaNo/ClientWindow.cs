@@ -279,10 +279,10 @@ namespace BelsaNo
             TabPage overview = Page("Обзор");
             TabPage settings = Page("Подключение");
             TabPage history = Page("История");
-            TabPage apps = Page("NOx Lab");
+            TabPage lab = Page("NOx Lab");
             // The "NOx Lab" page is kept in a field and built by BuildLab, but it is never added
             // to the tab control here. The users page is likewise styled separately below.
-            this.labPage = apps;
+            this.labPage = lab;
             TabPage sites = Page("Исключения");
             this.speedPage = Page("Скорость");
             BuildOverview(overview);
